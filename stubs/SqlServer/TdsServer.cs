@@ -63,7 +63,6 @@ namespace SqlServer
             {
                 db.Open();
                 Stream stream = client.GetStream();
-                long transactionId = 0;
                 try
                 {
                     while (true)
@@ -71,62 +70,14 @@ namespace SqlServer
                         byte type;
                         var r = new BinaryReader(new MemoryStream(ReadMessage(stream, out type)));
                         var reply = new MemoryStream();
-                        var w = new BinaryWriter(reply);
                         try
                         {
-                            if (type == 0x01 || type == 0x03 || type == 0x0E)
-                            {
-                                r.ReadBytes(r.ReadInt32() - 4); // ALL_HEADERS
-                            }
-                            switch (type)
-                            {
-                                case 0x12: // pre-login: VERSION, then ENCRYPTION = 2 (not supported)
-                                    w.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2 });
-                                    break;
-                                case 0x10: // login: LOGINACK, collation ENVCHANGE, DONE
-                                    const string name = "SQL Server stand-in";
-                                    w.Write((byte)0xAD);
-                                    w.Write((ushort)(10 + 2 * name.Length));
-                                    w.Write(new byte[] { 1, 0x74, 0, 0, 4 });
-                                    WriteBVarChar(w, name);
-                                    w.Write(new byte[] { 16, 0, 0, 0, 0xE3, 8, 0, 7, 5 });
-                                    w.Write(Collation);
-                                    w.Write((byte)0);
-                                    WriteDone(w, 0, -1);
-                                    break;
-                                case 0x01: // SQL batch
-                                    Run(db, Encoding.Unicode.GetString(r.ReadBytes((int)(r.BaseStream.Length - r.BaseStream.Position))), new List<KeyValuePair<string, object>>(), w);
-                                    break;
-                                case 0x03:
-                                    Rpc(db, r, w);
-                                    break;
-                                case 0x0E: // transaction manager: 5 begin, 7 commit, 8 rollback
-                                    short request = r.ReadInt16();
-                                    string statement = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : request == 8 ? "ROLLBACK" : null;
-                                    using (var command = new SqliteCommand(statement ?? throw new NotSupportedException("transaction request " + request), db))
-                                    {
-                                        command.ExecuteNonQuery();
-                                    }
-                                    w.Write(new byte[] { 0xE3, 11, 0 });
-                                    if (request == 5)
-                                    {
-                                        w.Write(new byte[] { 8, 8 });
-                                        w.Write(++transactionId);
-                                        w.Write((byte)0);
-                                    }
-                                    else
-                                    {
-                                        w.Write(new byte[] { (byte)(request == 7 ? 9 : 10), 0, 8 });
-                                        w.Write(transactionId);
-                                    }
-                                    WriteDone(w, 0, -1);
-                                    break;
-                            }
+                            Handle(db, type, r, new BinaryWriter(reply));
                         }
                         catch (Exception e)
                         {
                             reply.SetLength(0);
-                            WriteError(w, e.Message);
+                            WriteError(new BinaryWriter(reply), e.Message);
                         }
                         Send(stream, reply.ToArray());
                     }
@@ -135,6 +86,49 @@ namespace SqlServer
                 {
                     // the client went away
                 }
+            }
+        }
+
+        private void Handle(SqliteConnection db, byte type, BinaryReader r, BinaryWriter w)
+        {
+            if (type == 0x01 || type == 0x03 || type == 0x0E)
+            {
+                r.ReadBytes(r.ReadInt32() - 4); // ALL_HEADERS
+            }
+            switch (type)
+            {
+                case 0x12: // pre-login: VERSION, then ENCRYPTION = 2 (not supported)
+                    w.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2 });
+                    break;
+                case 0x10: // login: LOGINACK, collation ENVCHANGE, DONE
+                    const string name = "SQL Server stand-in";
+                    w.Write((byte)0xAD);
+                    w.Write((ushort)(10 + 2 * name.Length));
+                    w.Write(new byte[] { 1, 0x74, 0, 0, 4 });
+                    WriteBVarChar(w, name);
+                    w.Write(new byte[] { 16, 0, 0, 0, 0xE3, 8, 0, 7, 5 });
+                    w.Write(Collation);
+                    w.Write((byte)0);
+                    WriteDone(w, 0, -1);
+                    break;
+                case 0x01: // SQL batch
+                    Run(db, Encoding.Unicode.GetString(r.ReadBytes((int)(r.BaseStream.Length - r.BaseStream.Position))), new SqliteParameter[0], w);
+                    break;
+                case 0x03:
+                    Rpc(db, r, w);
+                    break;
+                case 0x0E: // transaction manager: 5 begin, 7 commit, 8 rollback; the one transaction has id 1
+                    short request = r.ReadInt16();
+                    string statement = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : request == 8 ? "ROLLBACK" : null;
+                    using (var command = new SqliteCommand(statement ?? throw new NotSupportedException("transaction request " + request), db))
+                    {
+                        command.ExecuteNonQuery();
+                    }
+                    w.Write(request == 5
+                        ? new byte[] { 0xE3, 11, 0, 8, 8, 1, 0, 0, 0, 0, 0, 0, 0, 0 }
+                        : new byte[] { 0xE3, 11, 0, (byte)(request == 7 ? 9 : 10), 0, 8, 1, 0, 0, 0, 0, 0, 0, 0 });
+                    WriteDone(w, 0, -1);
+                    break;
             }
         }
 
@@ -151,12 +145,12 @@ namespace SqlServer
                 throw new NotSupportedException("only sp_executesql is served");
             }
             r.ReadUInt16(); // option flags
-            var parameters = new List<KeyValuePair<string, object>>();
+            var parameters = new List<SqliteParameter>();
             while (r.BaseStream.Position < r.BaseStream.Length)
             {
                 string name = ReadChars(r, r.ReadByte());
                 r.ReadByte(); // status
-                parameters.Add(new KeyValuePair<string, object>(name, ReadValue(r)));
+                parameters.Add(new SqliteParameter(name, ReadValue(r) ?? DBNull.Value));
             }
             string sql;
             if (procedure == null)
@@ -171,7 +165,7 @@ namespace SqlServer
             Run(db, sql, parameters, w);
         }
 
-        private void Run(SqliteConnection db, string sql, List<KeyValuePair<string, object>> parameters, BinaryWriter w)
+        private void Run(SqliteConnection db, string sql, IEnumerable<SqliteParameter> parameters, BinaryWriter w)
         {
             Match match = CreateProcedure.Match(sql);
             if (match.Success)
@@ -182,10 +176,7 @@ namespace SqlServer
             }
             using (var command = new SqliteCommand(sql, db))
             {
-                foreach (var parameter in parameters)
-                {
-                    command.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
-                }
+                command.Parameters.AddRange(parameters);
                 using (SqliteDataReader reader = command.ExecuteReader())
                 {
                     do
