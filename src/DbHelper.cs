@@ -144,7 +144,7 @@ namespace Zenrolor.Codd.Session
         /// </summary>
         public void OpenConnection(bool closeByHandle)
         {
-            // The flag persists for later calls; the parameterless overload resets it to false.
+            // The flag persists for later calls, the parameterless overload's too, until CloseConnection.
             this.closeByHandle = closeByHandle;
             try
             {
@@ -164,7 +164,7 @@ namespace Zenrolor.Codd.Session
         /// </summary>
         public void OpenConnection()
         {
-            OpenConnection(false);
+            OpenConnection(closeByHandle);
         }
 
         /// <summary>
@@ -172,6 +172,7 @@ namespace Zenrolor.Codd.Session
         /// </summary>
         public void CloseConnection()
         {
+            closeByHandle = false;
             // Errors during disposal are swallowed so callers in finally blocks never see a second
             // exception.
             try

@@ -142,6 +142,21 @@ namespace Zenrolor.Codd.Session.Tests
         }
 
         [Fact]
+        public void OpenConnectionByHand_KeepsConnectionOpenUntilCloseConnection()
+        {
+            helper.OpenConnection(true);
+            DbConnection connection = helper.DbSession.Connection;
+            Count();
+            Assert.Equal(2, Count());
+            Assert.Equal(ConnectionState.Open, connection.State);
+            helper.CloseConnection();
+            Assert.Equal(ConnectionState.Closed, connection.State);
+            connection = helper.DbSession.Connection;
+            Count();
+            Assert.Equal(ConnectionState.Closed, connection.State);
+        }
+
+        [Fact]
         public void StoredProcedure_RunsByNameWithParameter()
         {
             Execute("CREATE PROCEDURE person_name @id int AS SELECT name FROM person WHERE id = @id");
