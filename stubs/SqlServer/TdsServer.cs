@@ -112,7 +112,7 @@ namespace SqlServer
                     WriteDone(w, 0, -1);
                     break;
                 case 0x01: // SQL batch
-                    Run(db, Encoding.Unicode.GetString(r.ReadBytes((int)(r.BaseStream.Length - r.BaseStream.Position))), new SqliteParameter[0], w);
+                    Run(db, ReadChars(r, (int)(r.BaseStream.Length - r.BaseStream.Position) / 2), new SqliteParameter[0], w);
                     break;
                 case 0x03:
                     Rpc(db, r, w);
