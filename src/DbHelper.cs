@@ -266,8 +266,7 @@ namespace Zenrolor.Codd.Session
                 DataTable DT = new DataTable();
                 var dbReader = ToDbDataReader();
 
-                // A null reader means the error was already logged, and an empty table is returned
-                // instead.
+                // ToDbDataReader logs and rethrows its failures, so the reader is not null here.
                 if (dbReader == null)
                 {
                     return new DataTable();
@@ -322,9 +321,9 @@ namespace Zenrolor.Codd.Session
                 ICSharpCode.Core.LoggingService.Error("获取DataReader失败!");
                 ICSharpCode.Core.LoggingService.Error(ex.Message);
                 // On failure the connection is closed unless a transaction or manual close keeps
-                // it open.
+                // it open, and the error goes on to the caller.
                 AutoCloseConnection();
-                return null;
+                throw;
             }
             finally
             {

@@ -87,16 +87,14 @@ namespace Zenrolor.Codd.Session.Tests
         }
 
         [Fact]
-        public void ToDataTable_ReturnsRows_AndEmptyTableOnFailingSql()
+        public void ToDataTable_ReturnsRows_AndThrowsOnFailingSql()
         {
             Assert.Equal(2, Select("SELECT id FROM person").Rows.Count);
-            DataTable failed = Select("SELECT nothing FROM missing");
-            Assert.Empty(failed.Rows);
-            Assert.Empty(failed.Columns);
+            Assert.ThrowsAny<DbException>(() => Select("SELECT nothing FROM missing"));
         }
 
         [Fact]
-        public void ToDbDataReader_ReturnsOpenReader_AndNullOnFailingSql()
+        public void ToDbDataReader_ReturnsOpenReader_AndThrowsOnFailingSql()
         {
             helper.CommandText = "SELECT name FROM person WHERE id = 1";
             using (DbDataReader reader = helper.ToDbDataReader())
@@ -107,7 +105,8 @@ namespace Zenrolor.Codd.Session.Tests
             }
             helper.CloseConnection();
             helper.CommandText = "SELECT nothing FROM missing";
-            Assert.Null(helper.ToDbDataReader());
+            Assert.ThrowsAny<DbException>(() => helper.ToDbDataReader());
+            Assert.Equal(ConnectionState.Closed, helper.DbSession.Connection.State);
         }
 
         [Fact]
