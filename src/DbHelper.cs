@@ -156,6 +156,7 @@ namespace Zenrolor.Codd.Session
             catch (Exception exp)
             {
                 ICSharpCode.Core.LoggingService.Error(exp.Message);
+                throw;
             }
         }
 
