@@ -242,9 +242,11 @@ namespace Zenrolor.Codd.Session
             {
                 OpenConnection();
                 DataSet dataSet = new DataSet();
-                DbDataAdapter da = dbSession.ProviderFactory.CreateDataAdapter();
-                da.SelectCommand = dbSession.Command;
-                da.Fill(dataSet);
+                using (DbDataAdapter da = dbSession.ProviderFactory.CreateDataAdapter())
+                {
+                    da.SelectCommand = dbSession.Command;
+                    da.Fill(dataSet);
+                }
 
 
                 return dataSet;
