@@ -20,14 +20,16 @@ namespace Zenrolor.Codd.Session
         {
 
             DbSession dbSession = null;
-            // The dictionary has no locking, so concurrent first calls for the same string can
-            // collide on Add.
-            if (!dbSessionFactoryList.TryGetValue(connectionString, out dbSession))
+            // Locked, so concurrent first calls for the same string share one session.
+            lock (dbSessionFactoryList)
             {
-                var factory = SqlClientFactory.Instance;
-                //这样是为了方便 连接多数据库
-                dbSession = new DbSession(factory, connectionString);
-                dbSessionFactoryList.Add(connectionString, dbSession);
+                if (!dbSessionFactoryList.TryGetValue(connectionString, out dbSession))
+                {
+                    var factory = SqlClientFactory.Instance;
+                    //这样是为了方便 连接多数据库
+                    dbSession = new DbSession(factory, connectionString);
+                    dbSessionFactoryList.Add(connectionString, dbSession);
+                }
             }
 
 
