@@ -269,12 +269,6 @@ namespace Zenrolor.Codd.Session
                 DataTable DT = new DataTable();
                 var dbReader = ToDbDataReader();
 
-                // ToDbDataReader logs and rethrows its failures, so the reader is not null here.
-                if (dbReader == null)
-                {
-                    return new DataTable();
-                }
-
                 DT.Load(dbReader, LoadOption.Upsert);
 
                 return DT;
