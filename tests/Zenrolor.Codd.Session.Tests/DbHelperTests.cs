@@ -105,8 +105,9 @@ namespace Zenrolor.Codd.Session.Tests
             }
             helper.CloseConnection();
             helper.CommandText = "SELECT nothing FROM missing";
+            DbConnection connection = helper.DbSession.Connection;
             Assert.ThrowsAny<DbException>(() => helper.ToDbDataReader());
-            Assert.Equal(ConnectionState.Closed, helper.DbSession.Connection.State);
+            Assert.Equal(ConnectionState.Closed, connection.State);
         }
 
         [Fact]
