@@ -10,7 +10,7 @@ namespace Zenrolor.Codd.Session
     /// </summary>
     public static class DbSessionFactory
     {
-        private static Dictionary<string, DbSession> dbSessionFactoryList = new Dictionary<string, DbSession>();
+        private static Dictionary<string, DbSession> dbSessions = new Dictionary<string, DbSession>();
 
         /// <summary>
         /// 获取数据库会话
@@ -21,14 +21,14 @@ namespace Zenrolor.Codd.Session
 
             DbSession dbSession = null;
             // Locked, so concurrent first calls for the same string share one session.
-            lock (dbSessionFactoryList)
+            lock (dbSessions)
             {
-                if (!dbSessionFactoryList.TryGetValue(connectionString, out dbSession))
+                if (!dbSessions.TryGetValue(connectionString, out dbSession))
                 {
                     var factory = SqlClientFactory.Instance;
                     //这样是为了方便 连接多数据库
                     dbSession = new DbSession(factory, connectionString);
-                    dbSessionFactoryList.Add(connectionString, dbSession);
+                    dbSessions.Add(connectionString, dbSession);
                 }
             }
 
