@@ -64,16 +64,15 @@ namespace Zenrolor.Codd.Session
         {
             // Maps by CLR type name, e.g. Int32 or String parse to DbType members; names with no
             // match, such as Byte[], fall back to DbType.Object.
-            Type t = o.GetType();
-            DbType dataTpye = DbType.Object;
+            DbType dataType = DbType.Object;
             try
             {
-                dataTpye = (DbType)Enum.Parse(typeof(DbType), t.Name);
+                dataType = (DbType)Enum.Parse(typeof(DbType), o.GetType().Name);
             }
             catch
             {
             }
-            return dataTpye;
+            return dataType;
         }
 
         /// <summary>
@@ -266,12 +265,12 @@ namespace Zenrolor.Codd.Session
             try
             {
                 OpenConnection();
-                DataTable DT = new DataTable();
+                DataTable dataTable = new DataTable();
                 var dbReader = ToDbDataReader();
 
-                DT.Load(dbReader, LoadOption.Upsert);
+                dataTable.Load(dbReader, LoadOption.Upsert);
 
-                return DT;
+                return dataTable;
             }
             finally
             {
